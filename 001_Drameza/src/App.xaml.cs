@@ -1,0 +1,16 @@
+using System.Configuration.Install;
+using System.Net.NetworkInformation;
+using System.Windows;
+using Library;
+using Drameza;
+using System.ServiceProcess;
+using Drameza.Configuration;
+using Drameza.Helpers;
+using Drameza.Classes;
+
+namespace Drameza
+{
+    public partial class App : Application
+    {
+    }
+}
