@@ -1,10 +1,8 @@
 using System.Configuration.Install;
 using System.Net.NetworkInformation;
 using System.Windows;
-using Library;
 using Drameza;
 using System.ServiceProcess;
-using Drameza.Configuration;
 using Drameza.Helpers;
 using Drameza.Classes;
 

@@ -60,7 +60,7 @@ namespace Drameza
             // them.
             Timer(null, null);
 
-            ResourceDictionary rd = new ResourceDictionary() { Source = new Uri(configuration.skin, UriKind.RelativeOrAbsolute) };
+            rd = new ResourceDictionary() { Source = new Uri(configuration.skin, UriKind.RelativeOrAbsolute) };
             Application.Current.Resources.MergedDictionaries.Add(rd);
 
             // Set before InitializeComponent so every binding in the XAML resolves against this

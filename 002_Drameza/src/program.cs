@@ -10,7 +10,6 @@ using System.Management;
 using System.Net;
 using System.Globalization;
 
-using Drameza.View;
 using Drameza.Classes;
 using Drameza.Helpers;
 
@@ -97,8 +96,12 @@ namespace Drameza {
 
             while (true) {
                 handle.WaitOne(TimeSpan.FromSeconds(5));
-                MoviesScan();
-                SeriesScan();
+                // The parser reads and removes entries by its index, which a scan moves: the two
+                // take turns with the catalogue.
+                lock (collection) {
+                    MoviesScan();
+                    SeriesScan();
+                }
             }
         }
 
@@ -289,11 +292,13 @@ namespace Drameza {
                 try {
                     // Same never-signalled event as Scan, giving a one-second pause per pass.
                     handle.WaitOne(TimeSpan.FromSeconds(1));
-                    this.MoviesParse();
-                    this.SeriesParse();
-                    // The catalogue is saved and the config reloaded on every pass, so config
-                    // edits take effect within about a second.
-                    Storage.SerializeCollection(collection);
+                    lock (collection) {
+                        this.MoviesParse();
+                        this.SeriesParse();
+                        // The catalogue is saved and the config reloaded on every pass, so config
+                        // edits take effect within about a second.
+                        Storage.SerializeCollection(collection);
+                    }
                     this.configuration = Config.Load();
                 } catch (Exception e) {
                     DramezaException.Handle(e);

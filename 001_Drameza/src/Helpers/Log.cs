@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Reflection;
 
@@ -9,15 +10,25 @@ namespace Drameza.Helpers
         /// <summary>
         /// Log files go in a "Log" folder beside the executable.
         /// </summary>
-        private string directory = Path.Combine(Path.GetDirectoryName(typeof(MainWindow).Assembly.Location), "Log");
+        private string directory = Path.Combine(Path.GetDirectoryName(typeof(Log).Assembly.Location), "Log");
         private string filename = "log.txt";
         private string timeformat = "yy-MM-dd hh:mm:ss";
 
 		public Log() {}
 
-        public Log(string filename) {}
+        public Log(string filename)
+        {
+            this.filename = filename;
+        }
 
-		public void Write(string text) {}
+        /// <summary>
+        /// Appends one line, the time and the text, to the log file.
+        /// </summary>
+        public void Write(string text)
+        {
+            FileSystem.DirectoryCreate(directory);
+            FileSystem.FileAppend(Path.Combine(directory, filename), DateTime.Now.ToString(timeformat) + " " + text);
+        }
 
     }
 }

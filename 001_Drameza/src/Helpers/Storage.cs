@@ -11,7 +11,7 @@ namespace Drameza.Helpers
         /// <summary>
         /// Collection.bee is kept next to the executable.
         /// </summary>
-        private static string path = Path.GetDirectoryName(typeof(MainWindow).Assembly.Location);
+        private static string path = Path.GetDirectoryName(typeof(Storage).Assembly.Location);
         static XmlSerializer ser = new XmlSerializer(typeof(Collection));
 
         public static void SerializeCollection(Collection movies)
