@@ -71,9 +71,6 @@ namespace Drameza.Tests
         {
             using (Library library = new Library())
             {
-                Config config = library.Config(true);
-                config.sRenameSortFolders = false;
-                Config.Save(config);
                 library.Clip(20, library.Movies, "Blade.Runner.mp4");
                 library.Clip(20, library.Series, "The Wire", "the.wire.s01e01.mp4");
                 File.WriteAllText(Path.Combine(library.Series, "The Wire", "the.wire.s01e01.srt"), "1");
@@ -83,6 +80,10 @@ namespace Drameza.Tests
 
                 GalraTra service = new GalraTra();
                 Library.Call(service, "OnStart", new object[] { new string[0] });
+                // Saved after the start: the service reads its settings again on every pass
+                Config config = library.Config(true);
+                config.sRenameSortFolders = false;
+                Config.Save(config);
                 Library.WaitFor(() => File.Exists(Path.Combine(movie, "Blade Runner (1982).nfo")) && File.Exists(Path.Combine(season, "The Wire - S01E02 - The Detail.nfo")), 60);
                 Library.Call(service, "OnStop");
 
