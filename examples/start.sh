@@ -16,7 +16,9 @@ touch "/tmp/drameza/Series/The Wire/the.wire.s01e01.srt"
 cp -n tests/data/clip12.mp4 /tmp/drameza/Series/the.wire.s01e02.mp4
 cp -n tests/data/clip20.mp4 /tmp/drameza/Series/Breaking.Bad.S01E01.mp4
 cp examples/Config.xml $bin/Config.xml
-pgrep -f 'Server.exe' >/dev/null || (cd stubs/Server/bin/Debug/net48 && nohup mono Server.exe > server.log 2>&1 &)
+if ! pgrep -f Server.exe >/dev/null; then
+    nohup mono stubs/Server/bin/Debug/net48/Server.exe > /tmp/drameza/server.log 2>&1 < /dev/null &
+fi
 sleep 1
 http_proxy=http://127.0.0.1:8642 mono-service -l:/tmp/drameza/galratra.lock -d:"$PWD/$bin" GalraTra.exe
 echo "GalraTra started; log: $bin/Log/log.txt"

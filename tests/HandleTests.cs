@@ -41,7 +41,7 @@ namespace Drameza.Tests
             using (Library library = new Library())
             {
                 Config config = library.Config(false);
-                config.mRenameFolders = config.mRenameSortFolders = config.mRenameMarksFolders = true;
+                config.mRenameFolders = config.mRenameSortFolders = config.mRenameMarksFolders = config.mRenameFiles = config.metaXbmcMovies = true;
                 Movie matrix = new Movie(Path.GetDirectoryName(library.Clip(20, library.Movies, "matrix", "m.mp4")), "matrix") { title = "The Matrix", release = new DateTime(1999, 3, 30) };
                 Movie copy = new Movie(Path.GetDirectoryName(library.Clip(20, library.Movies, "copy", "m.mp4")), "copy") { title = "The Matrix", release = new DateTime(1999, 3, 30) };
                 Movie empty = new Movie(Path.GetDirectoryName(library.Clip(12, library.Movies, "trailer", "t.mp4")), "trailer") { title = "Blade Runner", release = new DateTime(1982, 6, 25) };
@@ -52,6 +52,7 @@ namespace Drameza.Tests
                 Assert.Equal(new[] { "Blade Runner (1982) [EMPTY]", "Matrix, The (1999)", "Matrix, The (1999) [DUPLICATE]" },
                              Directory.GetDirectories(library.Movies).Select(Path.GetFileName).OrderBy(d => d));
                 Assert.Equal(Path.Combine(library.Movies, "Matrix, The (1999) [DUPLICATE]"), copy.location);
+                Assert.Equal(new[] { "Matrix, The (1999).mp4", "Matrix, The (1999).nfo" }, Files(matrix.location));
             }
         }
 
@@ -117,14 +118,14 @@ namespace Drameza.Tests
             using (Library library = new Library())
             {
                 Config config = library.Config(false);
-                config.sRenameFiles = config.metaXbmcSeries = true;
-                string folder = Path.GetDirectoryName(library.Clip(20, library.Series, "Breaking Bad", "bb_s01e02.mp4"));
-                Serie serie = new Serie(folder, "Breaking Bad");
+                config.sRenameFolders = config.sRenameFiles = config.metaXbmcSeries = true;
+                string folder = Path.GetDirectoryName(library.Clip(20, library.Series, "breaking.bad", "bb_s01e02.mp4"));
+                Serie serie = new Serie(folder, "breaking.bad");
                 Assert.True(serie.GetInfo());
                 serie.seasons[0].episodes[1].title = "Cat's in the Bag/Part 1...";
                 serie.Handle(config);
 
-                Assert.Equal(new[] { "Breaking Bad - S01E02 - Cat's in the BagPart 1.mp4", "Breaking Bad - S01E02 - Cat's in the BagPart 1.nfo", "tvshow.nfo" }, Files(folder));
+                Assert.Equal(new[] { "Breaking Bad - S01E02 - Cat's in the BagPart 1.mp4", "Breaking Bad - S01E02 - Cat's in the BagPart 1.nfo", "tvshow.nfo" }, Files(serie.location));
             }
         }
     }

@@ -310,6 +310,7 @@ namespace Drameza.Classes
 
             #region Rename
 
+            string gathered = this.location;
             // Rename folder
             if (this.configuration.mRenameFolders)
             {
@@ -351,6 +352,9 @@ namespace Drameza.Classes
                 }
 
             }
+            // The lists follow the folder's rename
+            movies = movies.Select(f => this.location + f.Substring(gathered.Length)).ToList();
+            subtitles = subtitles.Select(f => this.location + f.Substring(gathered.Length)).ToList();
 
             // Fetch folder picture
             if (this.configuration.mArtworkFolder)

@@ -252,7 +252,9 @@ namespace Drameza.Classes
             }
 
 
-            // Lists are gathered once, recursively, before any folder rename or file move below.
+            // Lists are gathered once, recursively, before any folder rename or file move below;
+            // they follow the folder's rename.
+            string gathered = this.location;
             string[] files = System.IO.Directory.GetFiles(this.location, "*", SearchOption.AllDirectories);
             List<string> videoFiles = new List<string>();
             List<string> subtitleFiles = new List<string>();
@@ -309,6 +311,8 @@ namespace Drameza.Classes
                     }
                 }
             }
+            videoFiles = videoFiles.Select(f => this.location + f.Substring(gathered.Length)).ToList();
+            subtitleFiles = subtitleFiles.Select(f => this.location + f.Substring(gathered.Length)).ToList();
 
             // artwork folder
             if (configuration.sArtworkFolder)
