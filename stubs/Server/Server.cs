@@ -62,21 +62,12 @@ namespace Drameza.Stubs
             listener.Start();
             new Thread(() =>
             {
-                try
+                while (true)
                 {
-                    while (true)
-                    {
-                        TcpClient client = listener.AcceptTcpClient();
-                        ThreadPool.QueueUserWorkItem(_ => Serve(client));
-                    }
+                    TcpClient client = listener.AcceptTcpClient();
+                    ThreadPool.QueueUserWorkItem(_ => Serve(client));
                 }
-                catch (SocketException) { }
             }) { IsBackground = true }.Start();
-        }
-
-        public void Stop()
-        {
-            listener.Stop();
         }
 
         private void Serve(TcpClient client)
