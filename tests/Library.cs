@@ -35,7 +35,8 @@ namespace Drameza.Tests
             foreach (string file in new[] { "Config.xml", "Collection.bee", Reports })
                 File.Delete(Path.Combine(Bin, file));
             FileSystem.DirectoryDelete(Path.Combine(Bin, "Log"));
-            string root = Path.Combine(Path.GetTempPath(), "drameza-" + Guid.NewGuid().ToString("N"));
+            // No separator before the GUID: the episode pattern would read "-6e0..." as season 6, episode 0
+            string root = Path.Combine(Path.GetTempPath(), "drameza" + Guid.NewGuid().ToString("N"));
             Movies = Directory.CreateDirectory(Path.Combine(root, "Movies")).FullName;
             Series = Directory.CreateDirectory(Path.Combine(root, "Series")).FullName;
         }
