@@ -182,19 +182,20 @@ namespace Drameza.Stubs
         }
 
         /// <summary>
-        /// Titles found in the query or holding it, case-insensitive, with dots, underscores and
-        /// dashes read as spaces; the longest title, the closest match, comes first.
+        /// Titles whose words are all in the query, or that hold every word of the query,
+        /// case-insensitive, with any character but a letter or a digit read as a separator; the
+        /// longest title, the closest match, comes first.
         /// </summary>
         private static IEnumerable<Dictionary<string, object>> Find(IEnumerable<Dictionary<string, object>> items, string key, string query)
         {
-            string wanted = Normalize(query);
-            return items.Where(i => wanted != string.Empty && (wanted.Contains(Normalize((string)i[key])) || Normalize((string)i[key]).Contains(wanted)))
+            string[] wanted = Words(query);
+            return items.Where(i => wanted.Length > 0 && (!Words((string)i[key]).Except(wanted).Any() || !wanted.Except(Words((string)i[key])).Any()))
                         .OrderByDescending(i => ((string)i[key]).Length);
         }
 
-        private static string Normalize(string text)
+        private static string[] Words(string text)
         {
-            return Regex.Replace(Regex.Replace(text.ToLowerInvariant(), @"[._-]", " "), @"\s+", " ").Trim();
+            return Regex.Split(text.ToLowerInvariant(), @"[^\p{L}\p{Nd}]+").Where(w => w != string.Empty).ToArray();
         }
 
         /// <summary>
