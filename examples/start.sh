@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Starts GalraTra under mono-service on the sample library in /tmp/drameza, with the stand-in
-# server of stubs/Server answering its web calls. Stop it with: kill $(cat /tmp/drameza/galratra.lock)
+# server of stubs/Server answering its web calls. Stop both with:
+# kill $(cat /tmp/drameza/galratra.lock) $(cat /tmp/drameza/server.pid)
 set -e
 cd "$(dirname "$0")/.."
 dotnet build Drameza.sln -v q -nologo
@@ -18,6 +19,7 @@ cp -n tests/data/clip20.mp4 /tmp/drameza/Series/Breaking.Bad.S01E01.mp4
 cp examples/Config.xml $bin/Config.xml
 if ! pgrep -f Server.exe >/dev/null; then
     nohup mono stubs/Server/bin/Debug/net48/Server.exe > /tmp/drameza/server.log 2>&1 < /dev/null &
+    echo $! > /tmp/drameza/server.pid
 fi
 sleep 1
 http_proxy=http://127.0.0.1:8642 mono-service -l:/tmp/drameza/galratra.lock -d:"$PWD/$bin" GalraTra.exe
