@@ -103,7 +103,7 @@ namespace Drameza.Stubs
                     answer = Encoding.UTF8.GetBytes("Not found");
                     type = "text/plain";
                 }
-                byte[] header = Encoding.ASCII.GetBytes("HTTP/1.1 " + status + "\r\nContent-Type: " + type + "\r\nContent-Length: " + answer.Length + "\r\nConnection: close\r\n\r\n");
+                byte[] header = Encoding.ASCII.GetBytes("HTTP/1.1 " + status + "\r\nContent-Type: " + type + "\r\nContent-Length: " + answer.Length + "\r\nConnection: close\r\nProxy-Connection: close\r\n\r\n");
                 stream.Write(header, 0, header.Length);
                 stream.Write(answer, 0, answer.Length);
             }
