@@ -1,4 +1,7 @@
+using System;
 using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
 using Drameza.Helpers;
 using Xunit;
 
@@ -19,6 +22,24 @@ namespace Drameza.Tests
                 Assert.True(FileSystem.FileRename(a, b));
                 Assert.Equal("a", File.ReadAllText(b));
                 Assert.False(File.Exists(a));
+            }
+        }
+
+        [Fact]
+        public async Task WriteWaitsForALockedFileAndKeepsItsLines()
+        {
+            using (Library library = new Library())
+            {
+                string log = Path.Combine(library.Movies, "log.txt");
+                File.WriteAllText(log, "old" + Environment.NewLine);
+                Task<bool> write;
+                using (File.Open(log, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                {
+                    write = Task.Run(() => FileSystem.FileWrite(log, "new"));
+                    Thread.Sleep(1200);
+                }
+                Assert.True(await write);
+                Assert.Equal(new[] { "old", "new" }, File.ReadAllLines(log));
             }
         }
 

@@ -272,15 +272,18 @@ namespace Drameza.Helpers
                 }
                 catch (Exception exc)
                 {
-                    File.WriteAllText(path, text);
                     System.Threading.Thread.Sleep(500);
+                    return FileAppend(path, text);
                 }
             }
 
             return false;
         }
 
-        public static bool FileAppend(string path, string text)
+        /// <summary>
+        /// A file that can't be written is tried again every half second, as many times as tries.
+        /// </summary>
+        public static bool FileAppend(string path, string text, int tries = 10)
         {
             if (path != null)
             {
@@ -295,8 +298,9 @@ namespace Drameza.Helpers
                 }
                 catch (Exception exc)
                 {
-                    FileAppend(path, text);
                     System.Threading.Thread.Sleep(500);
+                    if (tries > 1)
+                        return FileAppend(path, text, tries - 1);
                 }
             }
 
