@@ -52,6 +52,23 @@ namespace Drameza.Tests
         }
 
         [Fact]
+        public void MovieAndSerieWithoutADateAreStillReadWhole()
+        {
+            using (Library library = new Library())
+            {
+                Movie movie = new Movie(library.Clip(20, library.Movies, "the.lost.reel.mp4"), "the.lost.reel");
+                Assert.True(movie.GetInfo());
+                Assert.Equal(new DateTime(), movie.release);
+                Assert.Equal(new[] { "Drama" }, movie.genres);
+
+                Serie serie = new Serie(library.Clip(20, library.Series, "night.shift.s01e01.mp4"), "night.shift");
+                Assert.True(serie.GetInfo());
+                Assert.Equal(new DateTime(), serie.first_aired);
+                Assert.Equal("Pilot", serie.seasons.Single().episodes.Single().title);
+            }
+        }
+
+        [Fact]
         public void SerieGetsItsSeasonsEpisodesAndPosters()
         {
             using (Library library = new Library())

@@ -152,9 +152,9 @@ namespace Drameza.Classes
                 this.original_title = iInfo.original_title;
                 this.overview = iInfo.overview;
                 this.tagline = iInfo.tagline;
-                // release_date must be exactly "yyyy-MM-dd". Any other value throws
-                // FormatException here, after id and titles are already set.
-                this.release = DateTime.ParseExact(iInfo.release_date, "yyyy-MM-dd", CultureInfo.InvariantCulture);
+                // release_date is read as "yyyy-MM-dd". Any other value, such as an empty date,
+                // leaves release at its default.
+                DateTime.TryParseExact(iInfo.release_date, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out this.release);
 
                 // POSTER
                 if (iInfo.poster_path != "")

@@ -173,9 +173,9 @@ namespace Drameza.Classes
                 {
                     this.fanart = searchResult.fanart_path;
                 }
-                // This throws FormatException unless the date is exactly yyyy-MM-dd, e.g.
-                // "2008-01-20". Fields assigned above keep their new values.
-                this.first_aired = DateTime.ParseExact(searchResult.first_aired, "yyyy-MM-dd", CultureInfo.InvariantCulture);
+                // The date is read as yyyy-MM-dd, e.g. "2008-01-20". Any other value, such as an
+                // empty date, leaves first_aired at its default.
+                DateTime.TryParseExact(searchResult.first_aired, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out this.first_aired);
                 this.studio = searchResult.studio;
                 this.rating = searchResult.rating;
                 this.ratings = searchResult.ratings;
