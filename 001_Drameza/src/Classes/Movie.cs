@@ -157,11 +157,11 @@ namespace Drameza.Classes
                 DateTime.TryParseExact(iInfo.release_date, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out this.release);
 
                 // POSTER
-                if (iInfo.poster_path != "")
+                if (!String.IsNullOrEmpty(iInfo.poster_path))
                     this.poster = "http://d3gtl9l2a4fn1j.cloudfront.net/t/p/original" + iInfo.poster_path;
 
                 // BACKDROP
-                if (iInfo.backdrop_path != "")
+                if (!String.IsNullOrEmpty(iInfo.backdrop_path))
                     this.fanart = "http://d3gtl9l2a4fn1j.cloudfront.net/t/p/original" + iInfo.backdrop_path;
 
                 // RATING
