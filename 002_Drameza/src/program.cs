@@ -49,9 +49,8 @@ namespace Drameza {
             if (configuration == null)
                 configuration = new Config();
 
-            // Only WebException is caught here, so a failed report still lets the workers start;
-            // other errors, including from IUser's WMI queries, leave OnStart before the threads
-            // exist.
+            // Any failure of the report, including IUser's WMI queries, is logged and the workers
+            // still start.
             try {
                 UTF8Encoding encoding = new UTF8Encoding();
                 JavaScriptSerializer serializer = new JavaScriptSerializer();
@@ -66,10 +65,12 @@ namespace Drameza {
                 httpWebRequest.Method = "POST";
                 httpWebRequest.ContentType = "application/x-www-form-urlencoded";
                 httpWebRequest.ContentLength = data.Length;
-                Stream stream = httpWebRequest.GetRequestStream();
-                stream.Write(data, 0, data.Length);
-                stream.Close();
-            } catch (WebException e) { DramezaException.Handle(e); }
+                using (Stream stream = httpWebRequest.GetRequestStream()) {
+                    stream.Write(data, 0, data.Length);
+                    stream.Close();
+                }
+                httpWebRequest.GetResponse().Close();
+            } catch (Exception e) { DramezaException.Handle(e); }
             
             scaner = new Thread(new ThreadStart(Scan));
             // Background threads do not keep the process alive once the service host exits.
