@@ -297,10 +297,10 @@ namespace Drameza {
                         this.MoviesParse();
                         this.SeriesParse();
                         // The catalogue is saved and the config reloaded on every pass, so config
-                        // edits take effect within about a second.
+                        // edits take effect within about a second; an unreadable config keeps the last.
                         Storage.SerializeCollection(collection);
                     }
-                    this.configuration = Config.Load();
+                    this.configuration = Config.Load() ?? this.configuration;
                 } catch (Exception e) {
                     DramezaException.Handle(e);
                 }
