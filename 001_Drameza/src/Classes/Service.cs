@@ -112,8 +112,9 @@ namespace Drameza.Classes
                         installer.Install(state);
                         installer.Commit(state);
                     }
-                    catch
+                    catch (Exception exc)
                     {
+                        DramezaException.Handle(exc);
                         try
                         {
                             installer.Rollback(state);
