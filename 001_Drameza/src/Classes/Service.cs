@@ -176,8 +176,8 @@ namespace Drameza.Classes
                 if (this.sc != null && this.sc.Status == ServiceControllerStatus.Stopped)
                 {
                     this.sc.Start();
-                    // There is no timeout, so this blocks until the service reaches Running.
-                    this.sc.WaitForStatus(ServiceControllerStatus.Running);
+                    // A service that is not Running within 30 seconds gives false.
+                    this.sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
                     return true;
                 } else {
                     return false;
@@ -203,7 +203,7 @@ namespace Drameza.Classes
                 if (this.sc != null && this.sc.Status == ServiceControllerStatus.Running)
                 {
                     this.sc.Stop();
-                    this.sc.WaitForStatus(ServiceControllerStatus.Stopped);
+                    this.sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
                     return true;
                 }
                 else
