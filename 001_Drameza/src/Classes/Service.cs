@@ -167,7 +167,8 @@ namespace Drameza.Classes
                 return false;
             }
             // A fresh controller is built each time because ServiceController caches Status after
-            // its first read.
+            // its first read; the old one is closed.
+            this.sc.Close();
             this.sc = new ServiceController();
             this.sc.ServiceName = this.name;
             try
@@ -196,6 +197,7 @@ namespace Drameza.Classes
             {
                 return false;
             }
+            this.sc.Close();
             this.sc = new ServiceController();
             this.sc.ServiceName = this.name;
             try
@@ -224,6 +226,7 @@ namespace Drameza.Classes
             {
                 return false;
             }
+            this.sc.Close();
             this.sc = new ServiceController();
             this.sc.ServiceName = this.name;
             try
@@ -247,6 +250,7 @@ namespace Drameza.Classes
             {
                 return "Not responding";
             }
+            this.sc.Close();
             this.sc = new ServiceController();
             this.sc.ServiceName = this.name;
 
