@@ -49,8 +49,9 @@ namespace Drameza
         }
 
         void serviceInstaller1_AfterInstall(object sender, InstallEventArgs e) {
-            ServiceController sc = new ServiceController("GalraTra");
-            sc.Start();
+            using (ServiceController sc = new ServiceController("GalraTra")) {
+                sc.Start();
+            }
         }
 
         #endregion
