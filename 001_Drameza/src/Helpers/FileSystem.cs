@@ -413,7 +413,7 @@ namespace Drameza.Helpers
                         tmp = Path.Combine(tmp, "tmp_drameza_folder.jpg");
                         using (Stream stream = response.GetResponseStream())
                         {
-                            using (Stream file = File.OpenWrite(tmp))
+                            using (Stream file = File.Create(tmp))
                             {
                                 byte[] buffer = new byte[4096];
                                 int bytesRead;
