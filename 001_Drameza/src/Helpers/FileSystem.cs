@@ -429,8 +429,7 @@ namespace Drameza.Helpers
 
                         // Only WebException is caught below. Other failures, such as disk errors,
                         // reach the caller.
-                        FileRename(tmp, path);
-                        return true;
+                        return FileRename(tmp, path);
                     }
                 }
             }
