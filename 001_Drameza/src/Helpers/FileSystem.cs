@@ -432,6 +432,7 @@ namespace Drameza.Helpers
                         return FileRename(tmp, path);
                     }
                 }
+                response.Close();
             }
             catch (System.Net.WebException ex)
             {
