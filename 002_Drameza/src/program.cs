@@ -225,7 +225,7 @@ namespace Drameza {
                                         Serie serie = new Serie(Path.Combine(source, folder.Name), folder.Name);
                                         collection.series.Add(serie);
                                         interatorSeriesParser = collection.series.IndexOf(serie);
-                                    } catch (MovieException e) { DramezaException.Handle(e); }
+                                    } catch (SerieException e) { DramezaException.Handle(e); }
                                 }
                             }
                         }

@@ -54,7 +54,7 @@ namespace Drameza.Classes
                 throw new MovieException("Movie location can´t be empty");
 
             // Determine single file or folder with multiple files
-            FileAttributes attr = File.GetAttributes(location);
+            FileAttributes attr = FileSystem.DirectoryExists(location) ? FileAttributes.Directory : FileAttributes.Normal;
             // The directory flag alone decides singleFile. Handle branches on that value.
             if ((attr & FileAttributes.Directory) == FileAttributes.Directory)
             {

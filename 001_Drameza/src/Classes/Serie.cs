@@ -64,7 +64,7 @@ namespace Drameza.Classes
                 throw new SerieException("Serie location can´t be empty");
             }
 
-            FileAttributes attr = File.GetAttributes(location);
+            FileAttributes attr = Drameza.Helpers.FileSystem.DirectoryExists(location) ? FileAttributes.Directory : FileAttributes.Normal;
             if ((attr & FileAttributes.Directory) == FileAttributes.Directory)
                 this.singleFile = false;
             else
