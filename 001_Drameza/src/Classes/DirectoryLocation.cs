@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.IO;
 using Drameza.Helpers;
 
 
@@ -77,9 +78,9 @@ namespace Drameza.Classes
                     Count = 0;
                     foreach (Movie movie in c.movies)
                     {
-                        // An entry counts when its location contains the folder name anywhere and
-                        // its id is nonzero.
-                        if (movie.location.IndexOf(name) >= 0 && movie.id != 0)
+                        // An entry counts when its location contains the folder's path, ending in a
+                        // separator, anywhere and its id is nonzero.
+                        if (movie.location.IndexOf(name.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar) >= 0 && movie.id != 0)
                         {
                             Count += 1;
                         }
@@ -90,7 +91,7 @@ namespace Drameza.Classes
                     Count = 0;
                     foreach (Serie serie in c.series)
                     {
-                        if (serie.location.IndexOf(name) >= 0 && serie.id != 0)
+                        if (serie.location.IndexOf(name.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar) >= 0 && serie.id != 0)
                         {
                             Count += 1;
                         }
@@ -117,7 +118,7 @@ namespace Drameza.Classes
                     Count = 0;
                     foreach (Movie movie in c.movies)
                     {
-                        if (movie.location.IndexOf(Name) >= 0 && movie.id != 0)
+                        if (movie.location.IndexOf(Name.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar) >= 0 && movie.id != 0)
                         {
                             Count += 1;
                         }
@@ -128,7 +129,7 @@ namespace Drameza.Classes
                     Count = 0;
                     foreach (Serie serie in c.series)
                     {
-                        if (serie.location.IndexOf(Name) >= 0 && serie.id != 0)
+                        if (serie.location.IndexOf(Name.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar) >= 0 && serie.id != 0)
                         {
                             Count += 1;
                         }
