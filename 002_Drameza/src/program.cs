@@ -154,11 +154,11 @@ namespace Drameza {
                                             // A locked file gets no entry, so it is tried again on
                                             // a later pass once it is free.
                                             if (!FileSystem.FileLocked(file)) {
-                                                double seconds = FileSystem.FileVideoDuration(Path.Combine(source, file.Name)).TotalMinutes;
+                                                double minutes = FileSystem.FileVideoDuration(Path.Combine(source, file.Name)).TotalMinutes;
                                                 // The value is in minutes: over 15 minutes, or a
                                                 // duration of zero, makes a movie; a 12-minute file
                                                 // is skipped on every pass.
-                                                if (seconds > 15 || seconds == 0) {
+                                                if (minutes > 15 || minutes == 0) {
                                                     Movie movie = new Movie(Path.Combine(source, file.Name), Path.GetFileNameWithoutExtension(file.Name));
                                                     collection.movies.Add(movie);
                                                     interatorMoviesParser = collection.movies.IndexOf(movie);
@@ -181,12 +181,12 @@ namespace Drameza {
                     for (int i = collection.movies.Count-1; i > -1; i--) {
                         // Set when the entry lies under none of the configured roots; the test is
                         // a case-sensitive string prefix.
-                        Boolean triple_handle = true;
+                        Boolean outsideRoots = true;
                         foreach (DirectoryLocation fileName in configuration.mFileNames) {
                             if (collection.movies[i].GetLocation().StartsWith(fileName.Name))
-                                triple_handle = false;
+                                outsideRoots = false;
                         }
-                        if (triple_handle)
+                        if (outsideRoots)
                             collection.movies.RemoveAt(i);
 
                         else if (!collection.movies[i].singleFile && !FileSystem.DirectoryExists(collection.movies[i].GetLocation()))
@@ -244,10 +244,10 @@ namespace Drameza {
                                     if (!exists) {
                                         try {
                                             if (!FileSystem.FileLocked(file)) {
-                                                double seconds = FileSystem.FileVideoDuration(Path.Combine(source, file.Name)).TotalMinutes;
+                                                double minutes = FileSystem.FileVideoDuration(Path.Combine(source, file.Name)).TotalMinutes;
                                                 // Series use a 10-minute threshold instead of 15;
                                                 // zero still counts.
-                                                if (seconds > 10 || seconds == 0) {
+                                                if (minutes > 10 || minutes == 0) {
                                                     Serie serie = new Serie(Path.Combine(source, file.Name), Path.GetFileNameWithoutExtension(file.Name));
                                                     collection.series.Add(serie);
                                                     interatorSeriesParser = collection.series.IndexOf(serie);
@@ -266,12 +266,12 @@ namespace Drameza {
                 // Clear removed files
                 if (collection.series.Count() > 0) {
                     for (int i = collection.series.Count-1; i > -1; i--) {
-                        Boolean triple_handle = true;
+                        Boolean outsideRoots = true;
                         foreach (DirectoryLocation fileName in configuration.sFileNames) {
                             if (collection.series[i].GetLocation().StartsWith(fileName.Name))
-                                triple_handle = false;
+                                outsideRoots = false;
                         }
-                        if (triple_handle)
+                        if (outsideRoots)
                             collection.series.RemoveAt(i);
 
                         else if (!collection.series[i].singleFile && !FileSystem.DirectoryExists(collection.series[i].GetLocation()))
