@@ -14,15 +14,15 @@ namespace Drameza.Helpers
         private static string path = Path.GetDirectoryName(typeof(Storage).Assembly.Location);
         static XmlSerializer ser = new XmlSerializer(typeof(Collection));
 
-        public static void SerializeCollection(Collection movies)
+        public static void SerializeCollection(Collection collection)
         {
             FileSystem.DirectoryCreate(Storage.path);
             // FileMode.Create truncates an existing file, and disposing the GZipStream also closes
-            // fs3.
-            FileStream fs3 = new FileStream(Path.Combine(Storage.path, "Collection.bee"), FileMode.Create);
-            using (var zip = new System.IO.Compression.GZipStream(fs3, System.IO.Compression.CompressionMode.Compress))
+            // fs.
+            FileStream fs = new FileStream(Path.Combine(Storage.path, "Collection.bee"), FileMode.Create);
+            using (var zip = new System.IO.Compression.GZipStream(fs, System.IO.Compression.CompressionMode.Compress))
             {
-                Storage.ser.Serialize(zip, movies);
+                Storage.ser.Serialize(zip, collection);
             }
         }
 
@@ -32,7 +32,6 @@ namespace Drameza.Helpers
             FileStream fs = new FileStream(Path.Combine(Storage.path, "Collection.bee"), FileMode.Open, FileAccess.Read);
             using (System.IO.Stream decompress = new System.IO.Compression.GZipStream(fs, System.IO.Compression.CompressionMode.Decompress))
             {
-                XmlSerializer xser = new XmlSerializer(typeof(Collection));
                 return (Collection)Storage.ser.Deserialize(decompress);
             }
         }
