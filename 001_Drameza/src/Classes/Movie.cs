@@ -401,14 +401,14 @@ namespace Drameza.Classes
                             if (matches.Count > 0)
                             {
                                 string fileStr = Path.GetFileName(file);
-                                string seriesNo = " " + matches[0].Value.ToUpper().Replace(" ", "").Replace("D0", "D");
-                                if (fileStr.ToLower() != NiceTitle().ToLower() + seriesNo)
+                                string partNo = " " + matches[0].Value.ToUpper().Replace(" ", "").Replace("D0", "D");
+                                if (fileStr.ToLower() != NiceTitle().ToLower() + partNo)
                                 {
                                     // Renaming is skipped when the target exists, because
                                     // FileRename would delete that file.
-                                    if (FileSystem.FileExists(Path.Combine(this.location, NiceTitle() + seriesNo) + Path.GetExtension(file).ToString()) == false)
+                                    if (FileSystem.FileExists(Path.Combine(this.location, NiceTitle() + partNo) + Path.GetExtension(file).ToString()) == false)
                                     {
-                                        FileSystem.FileRename(file, Path.Combine(this.location, NiceTitle() + seriesNo) + Path.GetExtension(file).ToString());
+                                        FileSystem.FileRename(file, Path.Combine(this.location, NiceTitle() + partNo) + Path.GetExtension(file).ToString());
                                     }
                                 }
                             }
@@ -440,12 +440,12 @@ namespace Drameza.Classes
                             if (matches.Count > 0)
                             {
                                 string fileStr = Path.GetFileName(file);
-                                string seriesNo = " " + matches[0].Value.ToUpper().Replace(" ", "").Replace("D0", "D");
-                                if (fileStr.ToLower() != NiceTitle().ToLower() + seriesNo)
+                                string partNo = " " + matches[0].Value.ToUpper().Replace(" ", "").Replace("D0", "D");
+                                if (fileStr.ToLower() != NiceTitle().ToLower() + partNo)
                                 {
-                                    if (FileSystem.FileExists(Path.Combine(this.location, NiceTitle() + seriesNo) + Path.GetExtension(file).ToString()) == false)
+                                    if (FileSystem.FileExists(Path.Combine(this.location, NiceTitle() + partNo) + Path.GetExtension(file).ToString()) == false)
                                     {
-                                        FileSystem.FileRename(file, Path.Combine(this.location, NiceTitle() + seriesNo) + Path.GetExtension(file).ToString());
+                                        FileSystem.FileRename(file, Path.Combine(this.location, NiceTitle() + partNo) + Path.GetExtension(file).ToString());
                                     }
                                 }
                             }
