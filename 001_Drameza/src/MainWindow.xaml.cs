@@ -561,7 +561,7 @@ namespace Drameza
                 System.Windows.Forms.DialogResult result = dialog.ShowDialog();
                 if (result.ToString() == "OK")
                 {
-                    configuration.mFileNames.Add(new DirectoryLocation(dialog.SelectedPath.ToString(), "movie"));
+                    configuration.mFileNames.Add(new DirectoryLocation(dialog.SelectedPath, "movie"));
                     // Saved at once and flagged, so the next tick writes it again.
                     Config.Save(configuration);
                     configuration.toSave = true;
@@ -591,7 +591,7 @@ namespace Drameza
                 System.Windows.Forms.DialogResult result = dialog.ShowDialog();
                 if (result.ToString() == "OK")
                 {
-                    configuration.sFileNames.Add(new DirectoryLocation(dialog.SelectedPath.ToString(), "serie"));
+                    configuration.sFileNames.Add(new DirectoryLocation(dialog.SelectedPath, "serie"));
                     Config.Save(configuration);
                     configuration.toSave = true;
                 }

@@ -68,7 +68,7 @@ namespace Drameza.Classes
             {
                 Name = name;
                 Type = type;
-                Size = FileSystem.DirectorySize(name).ToString();
+                Size = FileSystem.DirectorySize(name);
                 // The saved collection is loaded again on every call.
                 var c = Storage.DeserializeCollection();
 
@@ -109,7 +109,7 @@ namespace Drameza.Classes
         {
             try
             {
-                Size = FileSystem.DirectorySize(Name).ToString();
+                Size = FileSystem.DirectorySize(Name);
                 var c = Storage.DeserializeCollection();
 
                 if (Type == "movie")

@@ -381,7 +381,7 @@ namespace Drameza.Classes
                     string movieFile = Path.GetFileName(movies[0]);
                     if (movieFile.ToLower() != NiceTitle().ToLower())
                     {
-                        if (FileSystem.FileRename(movies[0], Path.Combine(this.location, NiceTitle()) + Path.GetExtension(movies[0]).ToString()))
+                        if (FileSystem.FileRename(movies[0], Path.Combine(this.location, NiceTitle()) + Path.GetExtension(movies[0])))
                         {
                         }
                     }
@@ -406,9 +406,9 @@ namespace Drameza.Classes
                                 {
                                     // Renaming is skipped when the target exists, because
                                     // FileRename would delete that file.
-                                    if (FileSystem.FileExists(Path.Combine(this.location, NiceTitle() + partNo) + Path.GetExtension(file).ToString()) == false)
+                                    if (FileSystem.FileExists(Path.Combine(this.location, NiceTitle() + partNo) + Path.GetExtension(file)) == false)
                                     {
-                                        FileSystem.FileRename(file, Path.Combine(this.location, NiceTitle() + partNo) + Path.GetExtension(file).ToString());
+                                        FileSystem.FileRename(file, Path.Combine(this.location, NiceTitle() + partNo) + Path.GetExtension(file));
                                     }
                                 }
                             }
@@ -423,7 +423,7 @@ namespace Drameza.Classes
                     string oldName = Path.GetFileName(subtitles[0]);
                     if (oldName.ToLower() != NiceTitle().ToLower())
                     {
-                        if (FileSystem.FileRename(subtitles[0], Path.Combine(this.location, NiceTitle()) + Path.GetExtension(subtitles[0]).ToString()))
+                        if (FileSystem.FileRename(subtitles[0], Path.Combine(this.location, NiceTitle()) + Path.GetExtension(subtitles[0])))
                         {
                         }
                     }
@@ -443,9 +443,9 @@ namespace Drameza.Classes
                                 string partNo = " " + matches[0].Value.ToUpper().Replace(" ", "").Replace("D0", "D");
                                 if (fileStr.ToLower() != NiceTitle().ToLower() + partNo)
                                 {
-                                    if (FileSystem.FileExists(Path.Combine(this.location, NiceTitle() + partNo) + Path.GetExtension(file).ToString()) == false)
+                                    if (FileSystem.FileExists(Path.Combine(this.location, NiceTitle() + partNo) + Path.GetExtension(file)) == false)
                                     {
-                                        FileSystem.FileRename(file, Path.Combine(this.location, NiceTitle() + partNo) + Path.GetExtension(file).ToString());
+                                        FileSystem.FileRename(file, Path.Combine(this.location, NiceTitle() + partNo) + Path.GetExtension(file));
                                     }
                                 }
                             }

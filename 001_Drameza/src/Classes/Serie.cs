@@ -396,11 +396,11 @@ namespace Drameza.Classes
                                             // The folder name uses the parsed number, so "01"
                                             // becomes "Season 1", the same form the artwork step
                                             // looks for.
-                                            newFile = Path.Combine(this.location, ("Season " + Convert.ToInt32(matches[0].Groups["season"].Captures[0].Value)), episode.NiceTitle(this.title)) + (Path.GetExtension(videoFile)).ToString();
+                                            newFile = Path.Combine(this.location, ("Season " + Convert.ToInt32(matches[0].Groups["season"].Captures[0].Value)), episode.NiceTitle(this.title)) + Path.GetExtension(videoFile);
                                         }
                                         else
                                         {
-                                            newFile = Path.Combine(this.location, episode.NiceTitle(this.title)) + (Path.GetExtension(videoFile)).ToString();
+                                            newFile = Path.Combine(this.location, episode.NiceTitle(this.title)) + Path.GetExtension(videoFile);
                                         }
                                     }
                                     else
@@ -412,7 +412,7 @@ namespace Drameza.Classes
                                             // videoFile is already rooted, so Path.Combine returns
                                             // it unchanged and the equality test below skips the
                                             // file.
-                                            newFile = Path.Combine(this.location, videoFile.ToString());
+                                            newFile = Path.Combine(this.location, videoFile);
                                         }
                                     }
 
@@ -471,11 +471,11 @@ namespace Drameza.Classes
                                     {
                                         if (configuration.sSeasonFolders)
                                         {
-                                            newFile = Path.Combine(this.location, ("Season " + Convert.ToInt32(matches[0].Groups["season"].Captures[0].Value)), episode.NiceTitle(this.title)) + (Path.GetExtension(subtitleFile)).ToString();
+                                            newFile = Path.Combine(this.location, ("Season " + Convert.ToInt32(matches[0].Groups["season"].Captures[0].Value)), episode.NiceTitle(this.title)) + Path.GetExtension(subtitleFile);
                                         }
                                         else
                                         {
-                                            newFile = Path.Combine(this.location, episode.NiceTitle(this.title)) + (Path.GetExtension(subtitleFile)).ToString();
+                                            newFile = Path.Combine(this.location, episode.NiceTitle(this.title)) + Path.GetExtension(subtitleFile);
                                         }
                                     }
                                     else
@@ -486,7 +486,7 @@ namespace Drameza.Classes
                                         }
                                         else
                                         {
-                                            newFile = Path.Combine(this.location, subtitleFile.ToString());
+                                            newFile = Path.Combine(this.location, subtitleFile);
                                         }
                                     }
 
