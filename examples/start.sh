@@ -5,7 +5,7 @@
 set -e
 cd "$(dirname "$0")/.."
 dotnet build Drameza.sln -v q -nologo
-bin=002_Drameza/bin/Debug/net48
+bin=GalraTra/bin/Debug/net48
 mkdir -p "/tmp/drameza/Movies/The.Matrix.1999" "/tmp/drameza/Series/The Wire"
 cp -n tests/data/clip20.mp4 /tmp/drameza/Movies/The.Matrix.1999/the.matrix.1999.cd1.mp4
 cp -n tests/data/clip20.mp4 /tmp/drameza/Movies/The.Matrix.1999/the.matrix.1999.cd2.mp4
