@@ -518,8 +518,8 @@ namespace Drameza.Classes
             {
 
                 // write tvshow.nfo
-                Meta.XbmcSerie XbmcSerie = new Meta.XbmcSerie(this, this.configuration);
-                Meta.XbmcSerie.Save(Path.Combine(this.location, "tvshow.nfo"), XbmcSerie);
+                Meta.XbmcSerie xbmcSerie = new Meta.XbmcSerie(this, this.configuration);
+                Meta.XbmcSerie.Save(Path.Combine(this.location, "tvshow.nfo"), xbmcSerie);
 
                 // write episode.nfo
 
@@ -556,7 +556,7 @@ namespace Drameza.Classes
                                     {
                                         // Each .nfo shares the video's base name, so "ep.mkv" gets
                                         // "ep.nfo".
-                                        Meta.XbmcEpisode XbmcEpisode = new Meta.XbmcEpisode(episode, this);
+                                        Meta.XbmcEpisode xbmcEpisode = new Meta.XbmcEpisode(episode, this);
                                         if (configuration.sSeasonFolders)
                                         {
                                             // With season folders, the .nfo path is built from the
@@ -566,13 +566,13 @@ namespace Drameza.Classes
                                                 Path.Combine(this.location,
                                                              "Season " + Convert.ToInt32(matches[0].Groups["season"].Captures[0].Value),
                                                              Path.GetFileNameWithoutExtension(videoFile)) + ".nfo",
-                                                XbmcEpisode);
+                                                xbmcEpisode);
                                         } else
                                         {
                                             Meta.XbmcEpisode.Save(
                                                     Path.Combine(this.location,
                                                                  Path.GetFileNameWithoutExtension(videoFile)) + ".nfo",
-                                                    XbmcEpisode);
+                                                    xbmcEpisode);
                                         }
                                         // This leaves only the inner episode loop; the outer
                                         // season loop keeps going.
